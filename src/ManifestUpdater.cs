@@ -61,7 +61,7 @@ internal static class ManifestUpdater {
     using(var response = await httpClient.GetAsync(url, HttpCompletionOption.ResponseHeadersRead, cancellationToken))
     {
       response.EnsureSuccessStatusCode();
-      await using var fileStream = File.Create(filePath);
+      using var fileStream = File.Create(filePath);
       await response.Content.CopyToAsync(fileStream, cancellationToken);
     }
 

@@ -140,8 +140,8 @@ internal static class PackCatalog
         resp.EnsureSuccessStatusCode();
         var total = resp.Content.Headers.ContentLength ?? 0;
 
-        await using var stream = await resp.Content.ReadAsStreamAsync(cancellationToken);
-        await using var fs = File.Create(destinationPath);
+        using var stream = await resp.Content.ReadAsStreamAsync(cancellationToken);
+        using var fs = File.Create(destinationPath);
         var buf = new byte[81920];
         long done = 0;
         int lastPct = -1;

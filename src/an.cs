@@ -18,7 +18,7 @@ namespace Launcher {
         public string Server { get; set; } = StringTable.GetString28();
 
         [JsonPropertyName("UpdateUrl")]
-        public string UpdateUrl { get; set; } = StringTable.GetString27();
+        public string UpdateManifestUrl { get; set; } = StringTable.GetString27();
 
         [JsonPropertyName("NewsUrl")]
         public string NewsUrl { get; set; } = StringTable.GetString27();
