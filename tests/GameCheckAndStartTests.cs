@@ -52,12 +52,8 @@ public class GameCheckAndStartTests
     {
         string game = TestEnv.NewFolder();
         var pack = TestEnv.WritePack(Path.Combine(TestEnv.NewFolder(), "pack.zip"), game, Entries);
-        foreach (var modded in new[] { false, true })
-            File.Delete(PackCatalog.GetPackPath(modded));
-        using var server = new FileServer();
+        using var server = TestEnv.PackServer(pack);
         server.Add("release.json", $"{{\"fileUrl\": \"Launcher.exe\", \"sha256\": \"{ManifestUpdater.GetExecutableHash()}\"}}");
-        server.Files["plain.zip"] = pack;
-        server.Add(StringTable.GetString388(), $"{{\"packs\": {{\"{StringTable.GetString310()}\": {{\"url\": \"plain.zip\", \"sha256\": \"{TestEnv.Sha256(pack)}\"}}}}}}");
 
         Assert.Equal(0, Program.Main(new[] { "--game", game, "--manifest", server.BaseUrl + "release.json", "--downloads", server.BaseUrl }));
         Assert.Equal(game, SettingsStore.Load().GamePath);

@@ -5,6 +5,7 @@ using System.Runtime.CompilerServices;
 using System.Security.Cryptography;
 using System.Text;
 using App.Resources;
+using Launcher;
 using Xunit;
 
 // The launcher keeps its state in static paths and settings, so the tests run one at a time.
@@ -46,6 +47,20 @@ internal static class TestEnv
         WriteGameFile(gamePath, StringTable.GetString86(), StringTable.GetString84());
         return File.ReadAllBytes(packPath);
     }
+
+    /// <summary>A server holding the pack manifest and the plain pack; no pack is cached yet.</summary>
+    public static FileServer PackServer(byte[] pack)
+    {
+        foreach (var modded in new[] { false, true })
+            File.Delete(PackCatalog.GetPackPath(modded));
+        var server = new FileServer();
+        server.Files["plain.zip"] = pack;
+        server.Add(StringTable.GetString388(), PackIndex(Sha256(pack)));
+        return server;
+    }
+
+    public static string PackIndex(string sha256)
+        => $"{{\"packs\": {{\"{StringTable.GetString310()}\": {{\"url\": \"plain.zip\", \"sha256\": \"{sha256}\"}}}}}}";
 
     public static void WriteGameFile(string gamePath, string relPath, string text)
     {

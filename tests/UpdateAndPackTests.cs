@@ -76,25 +76,17 @@ public class UpdateAndPackTests
     {
         using var server = PackServer(out var pack);
         var path = await PackCatalog.DownloadPackAsync(false);
-        server.Add(StringTable.GetString388(), PackIndex(new string('0', 64)));
+        server.Add(StringTable.GetString388(), TestEnv.PackIndex(new string('0', 64)));
 
         await Assert.ThrowsAsync<PatchException>(() => PackCatalog.DownloadPackAsync(false));
         Assert.Equal(pack, File.ReadAllBytes(path));
     }
 
-    /// <summary>A server with the pack manifest and a plain pack; no pack is cached yet.</summary>
     static FileServer PackServer(out byte[] pack)
     {
-        foreach (var modded in new[] { false, true })
-            File.Delete(PackCatalog.GetPackPath(modded));
         pack = Encoding.UTF8.GetBytes("plain pack " + Guid.NewGuid());
-        var server = new FileServer();
-        server.Files["plain.zip"] = pack;
-        server.Add(StringTable.GetString388(), PackIndex(TestEnv.Sha256(pack)));
+        var server = TestEnv.PackServer(pack);
         PackCatalog.InstallDirectory = server.BaseUrl;
         return server;
     }
-
-    static string PackIndex(string sha256)
-        => $"{{\"packs\": {{\"{StringTable.GetString310()}\": {{\"url\": \"plain.zip\", \"sha256\": \"{sha256}\"}}}}}}";
 }
