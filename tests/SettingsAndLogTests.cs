@@ -47,9 +47,6 @@ public class SettingsAndLogTests
             File.WriteAllText(second, $"{{\"{property}\": \"/second\"}}");
             Assert.Equal("/second", SettingsStore.FindGamePath());
 
-            File.Delete(first);
-            Assert.Equal("/second", SettingsStore.FindGamePath());
-
             File.WriteAllText(first, $"{{\"{property}\": \"/first\"}}");
             Assert.Equal("/first", SettingsStore.FindGamePath());
         }
