@@ -14,10 +14,11 @@ namespace Launcher {
             // without running.
             return Task.Run(() => {
                 // Files are listed before copying so the byte total is known up front. If
-                // enumeration fails partway, the error is swallowed and only the files found so
-                // far are copied.
+                // enumeration fails partway, the files found so far are copied and the failed
+                // listing counts as one file that could not be copied.
                 List<(string path, long size)> files = new();
                 long totalBytes = 0;
+                int failed = 0;
                 try {
                     foreach (var file in Directory.EnumerateFiles(sourceDir, StringTable.GetString104(), SearchOption.AllDirectories)) {
                         var name = Path.GetFileName(file);
@@ -32,10 +33,9 @@ namespace Launcher {
                         files.Add((file, size));
                         totalBytes += size;
                     }
-                } catch { }
+                } catch { failed++; }
 
                 long copiedBytes = 0;
-                int failed = 0;
                 var stopwatch = Stopwatch.StartNew();
                 long lastReportMs = 0;
                 string currentFile = StringTable.GetString27();

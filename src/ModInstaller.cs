@@ -152,11 +152,11 @@ namespace Launcher
                 || !string.Equals(snap.PackSha, packSha, StringComparison.OrdinalIgnoreCase))
             {
                 // InstallPackage catches its own exceptions, so the manifest is read again here,
-                // and a null result is handled just below.
+                // and a null result, or one still recorded for another pack, is handled just below.
                 InstallPackage(gamePath, packFile); // first run or a different pack
                 snap = GetSnapshot();
             }
-            if (snap is null) { return new SyncResult(false, StringTable.GetString95()); }
+            if (snap is null || !string.Equals(snap.PackSha, packSha, StringComparison.OrdinalIgnoreCase)) { return new SyncResult(false, StringTable.GetString95()); }
 
             var violations = new List<string>();
             // Updated manifest: collects the entries that passed, with their current mtime cached.

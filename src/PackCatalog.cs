@@ -37,6 +37,10 @@ internal static class PackCatalog
         Directory.CreateDirectory(Path.GetDirectoryName(dir)!);
 
         var info = await FetchManifestAsync(modded, cancellationToken);
+        // FetchManifestAsync reads a cancellation as an unreachable server, so it is thrown here.
+        cancellationToken.ThrowIfCancellationRequested();
+        // The plain entry, given for a modded request, is kept at the plain pack's path.
+        if (info?.Name == StringTable.GetString310()) dir = fallbackPath;
         // An existing pack is kept when the manifest cannot be read, or when its hash already
         // matches and nothing needs downloading.
         if (File.Exists(dir))
@@ -79,9 +83,11 @@ internal static class PackCatalog
         catch (PatchException) { throw; }
         catch (Exception e)
         {
-            // Any other failure keeps the current pack at this path, then the plain pack for
-            // modded requests, and only throws when neither exists.
+            // A cancellation by the caller is thrown on. Any other failure keeps the current pack
+            // at this path, then the plain pack for modded requests, and only throws when neither
+            // exists.
             try { if (File.Exists(tmpDir)) File.Delete(tmpDir); } catch { }
+            cancellationToken.ThrowIfCancellationRequested();
             if (File.Exists(dir))
             {
                 Logger.Log($"{StringTable.GetString386()}{e.GetType().Name}{StringTable.GetString123()}{e.Message}{StringTable.GetString71()}");

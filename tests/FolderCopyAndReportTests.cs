@@ -25,6 +25,9 @@ public class FolderCopyAndReportTests
         Assert.Equal(last.BytesTotal, last.BytesCopied);
         Assert.Equal(14, last.BytesTotal);
         Assert.Equal(100, last.Percent);
+
+        // A source that cannot be listed is no complete copy.
+        Assert.Equal(1, await FolderCopy.CopyAsync(Path.Combine(source, "missing"), dest, new Program.ImmediateProgress<FolderCopy.CopyProgress>(_ => { })));
     }
 
     [Fact]

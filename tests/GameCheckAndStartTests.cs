@@ -38,6 +38,10 @@ public class GameCheckAndStartTests
 
         Assert.Equal(new ModInstaller.SyncResult(false, StringTable.GetString93()), ModInstaller.SyncMods(Path.Combine(game, "missing"), pack));
         Assert.Equal(new ModInstaller.SyncResult(false, StringTable.GetString94()), ModInstaller.SyncMods(game, pack + ".missing"));
+
+        // A new pack that is no archive leaves the old pack's manifest, which no longer applies.
+        File.WriteAllText(pack, "not a zip");
+        Assert.Equal(new ModInstaller.SyncResult(false, StringTable.GetString95()), ModInstaller.SyncMods(game, pack));
     }
 
     static void AssertReported(string game, string pack, string violation)

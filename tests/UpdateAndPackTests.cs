@@ -82,6 +82,21 @@ public class UpdateAndPackTests
         Assert.Equal(pack, File.ReadAllBytes(path));
     }
 
+    [Fact]
+    public async Task CancellingThrowsAndKeepsTheExistingPack()
+    {
+        using var server = PackServer(out var pack);
+        var path = await PackCatalog.DownloadPackAsync(false);
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => PackCatalog.DownloadPackAsync(false, null, new CancellationToken(true)));
+
+        var newer = new byte[300000];
+        server.Files["plain.zip"] = newer;
+        server.Add(StringTable.GetString388(), TestEnv.PackIndex(TestEnv.Sha256(newer)));
+        using var cancellation = new CancellationTokenSource();
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => PackCatalog.DownloadPackAsync(false, new Program.ImmediateProgress<int>(_ => cancellation.Cancel()), cancellation.Token));
+        Assert.Equal(pack, File.ReadAllBytes(path));
+    }
+
     static FileServer PackServer(out byte[] pack)
     {
         pack = Encoding.UTF8.GetBytes("plain pack " + Guid.NewGuid());
