@@ -27,31 +27,31 @@ internal static class PackCatalog
     public static string GetPackFileName(bool modded)
         => modded ? StringTable.GetString150() : StringTable.GetString149();
 
-    public static Task<string> DownloadPackAsync(IProgress<int>? percent = null, CancellationToken cancellationToken = default)
-        => DownloadPackAsync(false, percent, cancellationToken);
+    public static Task<string> DownloadPackAsync(IProgress<int>? progress = null, CancellationToken cancellationToken = default)
+        => DownloadPackAsync(false, progress, cancellationToken);
 
     public static async Task<string> DownloadPackAsync(bool modded, IProgress<int>? progress = null, CancellationToken cancellationToken = default)
     {
-        var dir = GetPackPath(modded);
+        var packPath = GetPackPath(modded);
         var fallbackPath = GetPackPath(false);
-        Directory.CreateDirectory(Path.GetDirectoryName(dir)!);
+        Directory.CreateDirectory(Path.GetDirectoryName(packPath)!);
 
         var info = await FetchManifestAsync(modded, cancellationToken);
         // FetchManifestAsync reads a cancellation as an unreachable server, so it is thrown here.
         cancellationToken.ThrowIfCancellationRequested();
         // The plain entry, given for a modded request, is kept at the plain pack's path.
-        if (info?.Name == StringTable.GetString310()) dir = fallbackPath;
+        if (info?.Name == StringTable.GetString310()) packPath = fallbackPath;
         // An existing pack is kept when the manifest cannot be read, or when its hash already
         // matches and nothing needs downloading.
-        if (File.Exists(dir))
+        if (File.Exists(packPath))
         {
             if (info == null)
             {
                 Logger.Log(StringTable.GetString375() + (modded ? StringTable.GetString376() : StringTable.GetString310()) + StringTable.GetString377());
-                return dir;
+                return packPath;
             }
-            if (ComputeSha256(dir).Equals(info.Sha256, StringComparison.OrdinalIgnoreCase))
-                return dir;
+            if (ComputeSha256(packPath).Equals(info.Sha256, StringComparison.OrdinalIgnoreCase))
+                return packPath;
         }
         if (info == null)
         {
@@ -63,22 +63,22 @@ internal static class PackCatalog
 
         // Download to a side file and move it over the pack only after the hash matches, so an
         // interrupted or corrupt download never replaces a working pack.
-        var tmpDir = dir + StringTable.GetString355();
+        var tempPath = packPath + StringTable.GetString355();
         try
         {
-            await DownloadFileAsync(string.IsNullOrWhiteSpace(info.Url) ? GetPackFileName(modded) : info.Url, tmpDir, progress, cancellationToken);
+            await DownloadFileAsync(string.IsNullOrWhiteSpace(info.Url) ? GetPackFileName(modded) : info.Url, tempPath, progress, cancellationToken);
 
-            var actual = ComputeSha256(tmpDir);
+            var actual = ComputeSha256(tempPath);
             if (!actual.Equals(info.Sha256, StringComparison.OrdinalIgnoreCase))
             {
-                try { File.Delete(tmpDir); } catch { }
+                try { File.Delete(tempPath); } catch { }
                 throw new PatchException(StringTable.GetString380() + info.Sha256 + StringTable.GetString381() + actual);
             }
 
-            File.Move(tmpDir, dir, overwrite: true);
+            File.Move(tempPath, packPath, overwrite: true);
             // The hash is 64 hex characters here, so the 12-character prefix is always in range.
-            Logger.Log($"{StringTable.GetString382()}{info.Name}{StringTable.GetString383()}{actual[..12]}{StringTable.GetString384()}{new FileInfo(dir).Length}{StringTable.GetString385()}");
-            return dir;
+            Logger.Log($"{StringTable.GetString382()}{info.Name}{StringTable.GetString383()}{actual[..12]}{StringTable.GetString384()}{new FileInfo(packPath).Length}{StringTable.GetString385()}");
+            return packPath;
         }
         catch (PatchException) { throw; }
         catch (Exception e)
@@ -86,12 +86,12 @@ internal static class PackCatalog
             // A cancellation by the caller is thrown on. Any other failure keeps the current pack
             // at this path, then the plain pack for modded requests, and only throws when neither
             // exists.
-            try { if (File.Exists(tmpDir)) File.Delete(tmpDir); } catch { }
+            try { if (File.Exists(tempPath)) File.Delete(tempPath); } catch { }
             cancellationToken.ThrowIfCancellationRequested();
-            if (File.Exists(dir))
+            if (File.Exists(packPath))
             {
                 Logger.Log($"{StringTable.GetString386()}{e.GetType().Name}{StringTable.GetString123()}{e.Message}{StringTable.GetString71()}");
-                return dir;
+                return packPath;
             }
             if (modded && File.Exists(fallbackPath))
             {
@@ -191,21 +191,21 @@ internal static class PackCatalog
         {
             var manifestUrl = new Uri(new Uri(InstallDirectory), StringTable.GetString388()).ToString();
             var json = await Http.GetStringAsync(WithCacheBust(manifestUrl, StringTable.GetString389(), Timestamp()), cancellationToken);
-            var azure = JsonSerializer.Deserialize<PackIndex>(json, JsonOptions);
-            if (azure == null) return null;
+            var index = JsonSerializer.Deserialize<PackIndex>(json, JsonOptions);
+            if (index == null) return null;
             var wanted = modded ? StringTable.GetString311() : StringTable.GetString310();
 
-            if (azure.Packs != null && azure.Packs.TryGetValue(wanted, out var entry) && IsValid(entry))
+            if (index.Packs != null && index.Packs.TryGetValue(wanted, out var entry) && IsValid(entry))
                 return new DownloadSource(entry.Url.Trim(), entry.Sha256.Trim().ToLowerInvariant(), wanted);
 
-            if (modded && azure.Packs != null && azure.Packs.TryGetValue(StringTable.GetString310(), out var fallbackEntry) && IsValid(fallbackEntry))
+            if (modded && index.Packs != null && index.Packs.TryGetValue(StringTable.GetString310(), out var fallbackEntry) && IsValid(fallbackEntry))
             {
                 Logger.Log(StringTable.GetString390());
                 return new DownloadSource(fallbackEntry.Url.Trim(), fallbackEntry.Sha256.Trim().ToLowerInvariant(), StringTable.GetString310());
             }
 
-            if (!string.IsNullOrWhiteSpace(azure.Sha256) && !string.IsNullOrWhiteSpace(azure.Url))
-                return new DownloadSource(azure.Url.Trim(), azure.Sha256.Trim().ToLowerInvariant(), StringTable.GetString310());
+            if (!string.IsNullOrWhiteSpace(index.Sha256) && !string.IsNullOrWhiteSpace(index.Url))
+                return new DownloadSource(index.Url.Trim(), index.Sha256.Trim().ToLowerInvariant(), StringTable.GetString310());
 
             return null;
         }
