@@ -94,7 +94,6 @@ namespace Launcher
                     GamePath = gamePath,
                     PackSha = Sha256File(packFile),
                 };
-                string placeholderSha;
                 using (ZipArchive archive = ZipFile.OpenRead(packFile))
                 {
                     // Size and hash come from the uncompressed entry content, so they can be
@@ -112,7 +111,7 @@ namespace Launcher
                 }
                 // Both added entries share the hash of one fixed string and a size of 6. A file on
                 // disk only passes if it holds exactly that content.
-                placeholderSha = Sha256Bytes(Encoding.UTF8.GetBytes(StringTable.GetString84()));
+                string placeholderSha = Sha256Bytes(Encoding.UTF8.GetBytes(StringTable.GetString84()));
                 foreach (string path in new[] { StringTable.GetString85(), StringTable.GetString86() })
                 {
                     snap.Files.Add(new ManifestFile { Path = path, Size = 6, Sha256 = placeholderSha, MtimeUtc = 0 });
@@ -160,7 +159,7 @@ namespace Launcher
 
             var violations = new List<string>();
             // Updated manifest: collects the entries that passed, with their current mtime cached.
-            var snapSet = new Manifest
+            var updatedSnap = new Manifest
             {
                 GamePath = snap.GamePath,
                 PackSha = snap.PackSha,
@@ -184,30 +183,30 @@ namespace Launcher
                 var fi = new FileInfo(abs);
                 if (isMod)
                 {
-                    snapSet.Files.Add(new ManifestFile { Path = f.Path, Size = fi.Length, Sha256 = f.Sha256, MtimeUtc = fi.LastWriteTimeUtc.Ticks });
+                    updatedSnap.Files.Add(new ManifestFile { Path = f.Path, Size = fi.Length, Sha256 = f.Sha256, MtimeUtc = fi.LastWriteTimeUtc.Ticks });
                     continue;
                 }
                 // The size is compared first because it is cheap. A size mismatch is reported
                 // without hashing the file.
                 if (fi.Length != f.Size) { violations.Add(StringTable.GetString97() + f.Path); continue; }
                 long curMtime = fi.LastWriteTimeUtc.Ticks;
-                string? cachedSha = null;
+                string? currentSha = null;
                 // The file is re-hashed only when there is no cached mtime or the mtime has moved.
                 // If the mtime is unchanged, the file is trusted from the last successful sync.
                 if (f.MtimeUtc == 0 || curMtime != f.MtimeUtc)
                 {
                     // mtime changed (or no cached mtime): only here do we hash
-                    cachedSha = Sha256File(abs);
+                    currentSha = Sha256File(abs);
                 }
-                // A null cachedSha means hashing was skipped because the mtime was unchanged, so
+                // A null currentSha means hashing was skipped because the mtime was unchanged, so
                 // the file is accepted.
-                if (cachedSha != null && !cachedSha.Equals(f.Sha256, StringComparison.OrdinalIgnoreCase))
+                if (currentSha != null && !currentSha.Equals(f.Sha256, StringComparison.OrdinalIgnoreCase))
                 { violations.Add(StringTable.GetString97() + f.Path); }
                 else
                 {
                     // The current mtime is cached so that the next sync can skip hashing this
                     // file. Size and hash stay as recorded from the pack.
-                    snapSet.Files.Add(new ManifestFile { Path = f.Path, Size = f.Size, Sha256 = f.Sha256, MtimeUtc = curMtime });
+                    updatedSnap.Files.Add(new ManifestFile { Path = f.Path, Size = f.Size, Sha256 = f.Sha256, MtimeUtc = curMtime });
                 }
             }
             // Mod folders are scanned recursively and matched on the full relative path. The two
@@ -220,7 +219,7 @@ namespace Launcher
             // with violations the manifest is not rewritten
             if (violations.Count > 0)
             {
-                Logger.Log(StringTable.GetString100() + violations.Count.ToString() + StringTable.GetString101() + string.Join(StringTable.GetString102(), violations));
+                Logger.Log(StringTable.GetString100() + violations.Count + StringTable.GetString101() + string.Join(StringTable.GetString102(), violations));
                 // The result message carries at most 5 violations, with a suffix when more exist.
                 // The full list goes only to the log.
                 string sample = string.Join(StringTable.GetString102(), violations.Take(5));
@@ -229,7 +228,7 @@ namespace Launcher
             }
             // The manifest is saved only on a clean pass. After any violation the old mtimes stay,
             // and the next sync hashes again.
-            Save(snapSet);
+            Save(updatedSnap);
             return new SyncResult(true, StringTable.GetString27());
         }
 
@@ -285,10 +284,9 @@ namespace Launcher
         {
             // not recursive: only the direct child files of the folder
             string dir = GameAbs(gamePath, relDir);
-            // A missing folder gives an empty list rather than throwing. Path.GetFileName is typed
-            // as nullable, hence the filter.
+            // A missing folder gives an empty list rather than throwing.
             return !Directory.Exists(dir) ? new List<string>()
-                : Directory.GetFiles(dir).Select(Path.GetFileName).Where(n => n != null).Select(n => n!).ToList();
+                : Directory.GetFiles(dir).Select(Path.GetFileName).ToList();
         }
 
         private static void CheckAllowedDir(string gamePath, string subDir, List<string> listedRel, List<string> violations)
