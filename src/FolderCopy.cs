@@ -59,19 +59,19 @@ namespace Launcher {
                         while ((read = input.Read(buffer, 0, buffer.Length)) > 0) {
                             output.Write(buffer, 0, read);
                             copiedBytes += read;
-                            ReportProgress(false, ref stopwatch, ref lastReportMs, ref copiedBytes, totalBytes, ref currentFile, progress);
+                            ReportProgress(false, stopwatch, ref lastReportMs, copiedBytes, totalBytes, currentFile, progress);
                         }
                     } catch { failed++; }
-                    ReportProgress(false, ref stopwatch, ref lastReportMs, ref copiedBytes, totalBytes, ref currentFile, progress);
+                    ReportProgress(false, stopwatch, ref lastReportMs, copiedBytes, totalBytes, currentFile, progress);
                 }
                 // This forced report bypasses the throttle, so the final state always reaches the
                 // listener.
-                ReportProgress(true, ref stopwatch, ref lastReportMs, ref copiedBytes, totalBytes, ref currentFile, progress);
+                ReportProgress(true, stopwatch, ref lastReportMs, copiedBytes, totalBytes, currentFile, progress);
                 return failed;
             }, cancellation);
         }
 
-        private static void ReportProgress(bool force, ref Stopwatch stopwatch, ref long lastReportMs, ref long copiedBytes, long totalBytes, ref string currentFile, IProgress<CopyProgress> progress) {
+        private static void ReportProgress(bool force, Stopwatch stopwatch, ref long lastReportMs, long copiedBytes, long totalBytes, string currentFile, IProgress<CopyProgress> progress) {
             long elapsedMs = stopwatch.ElapsedMilliseconds;
             // Unforced reports are throttled to at most one every 150 ms.
             if (!force && elapsedMs - lastReportMs < 150) return;
