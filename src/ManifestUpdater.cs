@@ -39,7 +39,7 @@ internal static class ManifestUpdater {
 
   // GET манифеста - описание последней версии. Возвращает null, если в манифесте
   // нет адреса файла или контрольной суммы.
-  public static async Task<ReleaseInfo> FetchManifestAsync(string manifestUrl, CancellationToken cancellationToken = default) {
+  public static async Task<ReleaseInfo?> FetchManifestAsync(string manifestUrl, CancellationToken cancellationToken = default) {
     var url = AppendQueryParameter(manifestUrl, StringTable.GetString389(), DateTimeOffset.UtcNow.ToUnixTimeSeconds().ToString());
     var release = JsonSerializer.Deserialize<ReleaseInfo>(await httpClient.GetStringAsync(url, cancellationToken), jsonOptions);
     if(release == null || string.IsNullOrWhiteSpace(release.FileUrl) || string.IsNullOrWhiteSpace(release.Sha256)) {
@@ -53,7 +53,7 @@ internal static class ManifestUpdater {
   // Качает exe новой версии в подпапку данных программы, проверяет SHA-256 и
   // возвращает путь к скачанному файлу. null - если проверка не удалась
   // (файл с неверной суммой удаляется, чтобы повторная попытка начиналась с чистого места).
-  public static async Task<string> DownloadReleaseAsync(string baseUrl, ReleaseInfo release, CancellationToken cancellationToken = default) {
+  public static async Task<string?> DownloadReleaseAsync(string baseUrl, ReleaseInfo release, CancellationToken cancellationToken = default) {
     var url = AppendQueryParameter(new Uri(new Uri(baseUrl), release.FileUrl).ToString(), StringTable.GetString374(), release.Sha256[..12]);
     var directory = Path.Combine(SettingsStore.DataDirectory, StringTable.GetString202());
     Directory.CreateDirectory(directory);

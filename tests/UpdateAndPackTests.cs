@@ -23,7 +23,7 @@ public class UpdateAndPackTests
         server.Add("nohash.json", "{\"fileUrl\": \"new.exe\"}");
 
         var release = await ManifestUpdater.FetchManifestAsync(server.BaseUrl + "release.json");
-        Assert.Equal("new.exe", release.FileUrl);
+        Assert.Equal("new.exe", release!.FileUrl);
         Assert.Equal("abc", release.Sha256);
         Assert.Null(await ManifestUpdater.FetchManifestAsync(server.BaseUrl + "nohash.json"));
     }
